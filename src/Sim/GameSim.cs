@@ -1,0 +1,3 @@
+namespace BlastGrid.Sim;
+
+public enum SessionPhase : byte { Lobby, Countdown, Playing, RoundEnd, MatchEnd }

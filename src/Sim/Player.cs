@@ -1,0 +1,3 @@
+namespace BlastGrid.Sim;
+
+public enum PowerType : byte { None, Remote, AirPump, Teleport }
