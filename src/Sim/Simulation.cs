@@ -66,8 +66,8 @@ public sealed class Simulation
             Players.Add(new SimPlayer
             {
                 Id = playerIds[playerIndex],
-                X = spawn.x * Scale + 512,
-                Y = spawn.y * Scale + 512
+                X = spawn.X * Scale + 512,
+                Y = spawn.Y * Scale + 512
             });
         }
     }
