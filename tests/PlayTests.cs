@@ -66,14 +66,13 @@ public sealed class PlayTests : IDisposable
         {
             Until(() => Phase(alice) == SessionPhase.Playing);
             alice.Command("keys Space");
-            Run(2);
+            Until(() => Net(alice).LatestSnapshot.Bombs.Length == 1);
             alice.Command("keys");
-            Until(() => Phase(alice) == SessionPhase.RoundEnd);
-            Assert.Contains("Label: Manche gagnee par Bob", Screen(bob));
+            Until(() => Screen(bob).Contains("Label: Manche gagnee par Bob"));
         }
-        Until(() => Phase(alice) == SessionPhase.MatchEnd);
-        Assert.Contains("Label: Victoire de Bob", Screen(alice));
-        Assert.InRange(Until(() => Net(server).LatestSnapshot == null), 598, 600);
+        Until(() => Phase(server) == SessionPhase.MatchEnd);
+        int seen = Until(() => Screen(alice).Contains("Label: Victoire de Bob"));
+        Assert.Equal(600, seen + Until(() => Net(server).LatestSnapshot == null));
         Until(() => Screen(alice).Contains("Label: LOBBY") && Screen(bob).Contains("Joueurs (2/4)"));
     }
 
@@ -89,21 +88,19 @@ public sealed class PlayTests : IDisposable
         Assert.Contains("Label: 3", Screen(guest));
 
         Until(() => Phase(guest) == SessionPhase.Playing);
+        guest.Command("keys A Space");
+        Until(() => Net(guest).LatestSnapshot.Bombs.Length == 1);
+        guest.Command("keys");
+        Assert.Equal(1, Net(guest).LatestSnapshot.Bombs[0].OwnerId);
+        Assert.True(Net(guest).LatestSnapshot.Players[1].X < 13 * 1024 + 512);
         int snapshots = 0;
         Net(guest).SnapshotReceived += _ => snapshots++;
-        guest.Command("keys A Space");
-        Run(6);
-        guest.Command("keys");
-        Run(54);
+        Run(60);
         Assert.InRange(snapshots, 19, 21);
-        var bob = Net(guest).LatestSnapshot.Players[1];
-        Assert.True(bob.X < 13 * 1024 + 512);
-        Assert.Equal(1, Assert.Single(Net(guest).LatestSnapshot.Bombs).OwnerId);
         Assert.Contains("Bombes 1/1", Screen(guest));
 
         // Bob's own bomb ends round 1; in round 2 he leaves.
-        Until(() => Phase(host) == SessionPhase.RoundEnd);
-        Assert.Contains("Label: Manche gagnee par Alice", Screen(guest));
+        Until(() => Screen(guest).Contains("Label: Manche gagnee par Alice"));
         Until(() => Phase(guest) == SessionPhase.Playing);
         guest.Command("keys Escape");
         Assert.Contains("Button: Heberger une partie", Screen(guest));
@@ -166,7 +163,8 @@ public sealed class PlayTests : IDisposable
         ahead.Tick = current + 1000;
         Net(host).Rpc(NetworkManager.MethodName.ReceiveSnapshot, stale);
         Net(host).Rpc(NetworkManager.MethodName.ReceiveSnapshot, ahead.Serialize());
-        for (int i = 0; i < 1000 && Net(guest).LatestSnapshot.Tick != current + 1000; i++) guest.Frame();
+        for (var clock = Stopwatch.StartNew(); Net(guest).LatestSnapshot.Tick != current + 1000 && clock.ElapsedMilliseconds < 9000;)
+            guest.Frame();
         Assert.Equal(current, Net(guest).PreviousSnapshot.Tick);
     }
 }
