@@ -1,7 +1,6 @@
 // Stand-in for the Godot engine (GodotSharp 4.4 API): the values, helpers, input and clock that src/ calls.
 // Nothing is rendered; the clock and the held keys belong to the scene tree being run (see Start.cs).
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 
