@@ -114,7 +114,7 @@ public partial class SceneTree : GodotObject
         FreeQueue.Clear();
     }
 
-    /// <summary>A line of the console: "keys [Key...]", "click text" or "screen". Returns what it prints.</summary>
+    /// <summary>A line of the console: "keys [Key...]", "click text", "type N [text]" or "screen". Returns what it prints.</summary>
     public string Command(string line)
     {
         Current = this;
@@ -135,10 +135,17 @@ public partial class SceneTree : GodotObject
                 if (button == null) return $"no button \"{words[1]}\"\n";
                 button.Press();
                 return "";
+            case "type" when words.Length > 1:
+                var field = words[1].Split(' ', 2);
+                var edit = int.TryParse(field[0], out int n) && n > 0
+                    ? Root.Subtree().OfType<LineEdit>().Where(Shown).ElementAtOrDefault(n - 1) : null;
+                if (edit == null) return $"no field {field[0]}\n";
+                edit.Text = field.Length > 1 ? field[1] : "";
+                return "";
             case "screen":
                 return string.Concat(Root.Subtree().Where(Shown).Select(Describe));
             default:
-                return "keys [W A S D Up Down Left Right Space Shift Escape] | click <button text> | screen\n";
+                return "keys [W A S D Up Down Left Right Space Shift Escape] | click <button text> | type <field number> [text] | screen\n";
         }
     }
 
@@ -210,7 +217,10 @@ public partial class Label : Control
 
 public partial class LineEdit : Control
 {
-    public string Text { get; set; } = "";
+    private string text = "";
+
+    // Kept within MaxLength when it has one, as the engine keeps what is set or typed.
+    public string Text { get => text; set => text = MaxLength > 0 && value.Length > MaxLength ? value[..MaxLength] : value; }
     public int MaxLength { get; set; }
 }
 

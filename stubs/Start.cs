@@ -1,6 +1,7 @@
 // Stand-in for the Godot engine's start: it loads the game as the engine does (the game's plug-in initializer,
 // then project.godot's autoloads and main scene) and runs the loop at 60 frames a second, with the console
-// in place of the window: "keys [Key...]" holds keys, "click <text>" presses a button, "screen" prints it.
+// in place of the window: "keys [Key...]" holds keys, "click <text>" presses a button, "type N [text]" fills
+// the Nth field, "screen" prints it.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -81,7 +81,10 @@ public sealed class PlayTests : IDisposable
     {
         var host = Start("host", "Alice");
         Assert.Contains("1. Alice (hote)", Screen(host));
-        var guest = Start("join", "127.0.0.1", "Bob");
+        var guest = Start();
+        guest.Command("type 1 Bob");
+        guest.Command("type 2 127.0.0.1");
+        guest.Command("click Rejoindre");
         Until(() => Phase(guest) == SessionPhase.Countdown);
         Assert.Contains("1 text \"J1  Alice\", 1 text \"J2  Bob\"", Screen(guest));
         Assert.Contains("Label: Manche 1/9", Screen(guest));
@@ -133,7 +136,9 @@ public sealed class PlayTests : IDisposable
     {
         var lone = Start("join", "127.0.0.1", "Bob");
         Until(() => Screen(lone).Contains("Label: Connexion impossible."));
-        var blank = Start("join", "", "Bob");
+        var blank = Start();
+        blank.Command("type 2");
+        blank.Command("click Rejoindre");
         Assert.Contains("Label: Echec connexion : CantResolve", Screen(blank));
 
         Start("serve");
