@@ -123,6 +123,10 @@ public sealed class PlayTests : IDisposable
         Until(() => Screen(guest).Contains("2. Joueur\n"));
         Assert.Contains("Joueurs (2/4) :\n  1. Joueur (hote)\n", Screen(guest));
         Assert.DoesNotContain("Demarrer", Screen(guest));
+        Net(guest).RpcId(1, NetworkManager.MethodName.RegisterPlayer, "Bis");
+        Start("join", "127.0.0.1", "Carl");
+        Until(() => Screen(host).Contains("Carl"));
+        Assert.Contains("Joueurs (3/4) :\n  1. Joueur (hote)\n  2. Joueur\n  3. Carl\n", Screen(host));
         host.Command("click Demarrer le match");
         Until(() => Phase(guest) == SessionPhase.Countdown);
         host.Command("keys Escape");

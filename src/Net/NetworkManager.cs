@@ -182,6 +182,7 @@ namespace BlastGrid.Net
         {
             if (!IsServer) return;
             long sender = Multiplayer.GetRemoteSenderId();
+            if (peerToSlot.ContainsKey(sender)) return;   // deja inscrit : un seul slot par peer
             if (gameRunning || Lobby.Count >= 4)
             {
                 Multiplayer.MultiplayerPeer.DisconnectPeer((int)sender);
