@@ -1,5 +1,5 @@
 // Stand-in for the Godot engine's C# glue (Godot.Bridge, Godot.NativeInterop): what the game's plug-in
-// initializer, src/dotnet/Bridge/BlastGridBridge.cs, calls. There is no native side: the script classes are
+// initializer, src/GodotPlugins/Game/BlastGridBridge.cs, calls. There is no native side: the script classes are
 // registered by name, as Godot names a script's class after its file.
 using System;
 using System.Collections.Generic;
