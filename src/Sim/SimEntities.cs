@@ -5,14 +5,14 @@ namespace BlastGrid.Sim;
 public sealed class SimPlayer
 {
     public int Id, X, Y; // X,Y in Q22.10 units
-    public int CellX => X / 1024;
-    public int CellY => Y / 1024;
+    public int CellX => X / SimConstants.TileUnits;
+    public int CellY => Y / SimConstants.TileUnits;
     public bool Alive = true;
     public bool Connected = true;
     public sbyte FaceX = 0, FaceY = 1;
-    public int Speed = 60;
-    public int BombCapacity = 1;
-    public int FlameRange = 2;
+    public int Speed = SimConstants.BaseSpeed;
+    public int BombCapacity = SimConstants.DefaultBombCapacity;
+    public int FlameRange = SimConstants.DefaultFlameRange;
     public int ActiveBombs = 0;
     public bool HasKick = false;
     public PowerType Power;

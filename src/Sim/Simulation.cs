@@ -30,8 +30,8 @@ public sealed class Simulation
     public readonly List<EliminationEvent> PendingEliminations = new();
     public readonly Dictionary<int, int> RoundScoreDelta = new(); // playerId -> delta
 
-    private const int Scale = 1024;
-    private const int HalfSize = 307;
+    private const int Scale = SimConstants.TileUnits;
+    private const int HalfSize = SimConstants.PlayerRadius;
 
     private int nextBombId = 1;
     private readonly Queue<int> detonationQueue = new();
@@ -94,7 +94,7 @@ public sealed class Simulation
             if (!player.Connected && player.Alive)
             {
                 player.DisconnectTicks++;
-                if (player.DisconnectTicks > 600)
+                if (player.DisconnectTicks > SimConstants.ReconnectGraceTicks)
                 {
                     EliminateByAbandon(player);
                 }
@@ -110,8 +110,8 @@ public sealed class Simulation
         {
             if (!player.Alive) { continue; }
             if (player.PowerCooldown > 0) { player.PowerCooldown--; }
-            bool bombPressed = (player.LastButtons & 16) != 0 && (player.PrevButtons & 16) == 0;
-            bool powerPressed = (player.LastButtons & 32) != 0 && (player.PrevButtons & 32) == 0;
+            bool bombPressed = (player.LastButtons & InputButtons.Bomb) != 0 && (player.PrevButtons & InputButtons.Bomb) == 0;
+            bool powerPressed = (player.LastButtons & InputButtons.Power) != 0 && (player.PrevButtons & InputButtons.Power) == 0;
             if (bombPressed) { TryPlaceBomb(player); }
             if (powerPressed) { TryUsePower(player); }
         }
@@ -156,8 +156,8 @@ public sealed class Simulation
 
     private void MovePlayer(SimPlayer p)
     {
-        int inX = ((p.LastButtons & 2) != 0 ? 1 : 0) - ((p.LastButtons & 8) != 0 ? 1 : 0);
-        int inY = ((p.LastButtons & 4) != 0 ? 1 : 0) - ((p.LastButtons & 1) != 0 ? 1 : 0);
+        int inX = ((p.LastButtons & InputButtons.Right) != 0 ? 1 : 0) - ((p.LastButtons & InputButtons.Left) != 0 ? 1 : 0);
+        int inY = ((p.LastButtons & InputButtons.Down) != 0 ? 1 : 0) - ((p.LastButtons & InputButtons.Up) != 0 ? 1 : 0);
         if (inX != 0) { p.FaceX = (sbyte)inX; p.FaceY = 0; }
         else if (inY != 0) { p.FaceX = 0; p.FaceY = (sbyte)inY; }
 
@@ -337,8 +337,8 @@ public sealed class Simulation
         int cx = p.CellX, cy = p.CellY;
         int cellCenterX = cx * Scale + 512;
         int cellCenterY = cy * Scale + 512;
-        if (Math.Abs(p.X - cellCenterX) > 369) { return; }
-        if (Math.Abs(p.Y - cellCenterY) > 369) { return; }
+        if (Math.Abs(p.X - cellCenterX) > SimConstants.BombDropSnapDistance) { return; }
+        if (Math.Abs(p.Y - cellCenterY) > SimConstants.BombDropSnapDistance) { return; }
         if (Grid[cy * Width + cx] != CellKind.Floor) { return; }
         if (BombAt(cx, cy) != null) { return; }
 
@@ -351,8 +351,8 @@ public sealed class Simulation
             Range = p.FlameRange,
             RemoteControlled = p.Power == PowerType.Remote,
             FuseTicks = p.Power == PowerType.Remote
-                ? 600
-                : 144
+                ? SimConstants.RemoteFuseTicks
+                : SimConstants.BombFuseTicks
         };
         foreach (var other in Players)
         {
@@ -368,7 +368,7 @@ public sealed class Simulation
         {
             case PowerType.Remote:
                 if (p.PowerCooldown > 0) { return; }
-                p.PowerCooldown = 15;
+                p.PowerCooldown = SimConstants.RemoteCooldownTicks;
                 foreach (var bomb in Bombs)
                 {
                     if (bomb.OwnerId == p.Id) { detonationQueue.Enqueue(bomb.Id); }
@@ -398,7 +398,7 @@ public sealed class Simulation
                 if (TryTeleport(p))
                 {
                     p.PowerCharges -= 1;
-                    p.PowerCooldown = 300;
+                    p.PowerCooldown = SimConstants.TeleportCooldownTicks;
                 }
                 break;
         }
@@ -425,7 +425,7 @@ public sealed class Simulation
                 visited[index] = true;
                 queue.Enqueue((nx, ny));
                 int distance = Math.Abs(nx - p.CellX) + Math.Abs(ny - p.CellY);
-                if (distance >= 4 && BombAt(nx, ny) == null && !HasFlame(nx, ny)
+                if (distance >= SimConstants.TeleportMinDistance && BombAt(nx, ny) == null && !HasFlame(nx, ny)
                     && !(nx == OvertimeAnnouncedX && ny == OvertimeAnnouncedY))
                 {
                     candidates.Add((nx, ny));
@@ -444,7 +444,7 @@ public sealed class Simulation
         foreach (var bomb in Bombs)
         {
             if (bomb.VelX == 0 && bomb.VelY == 0) { continue; }
-            bomb.MoveAccum += 120;
+            bomb.MoveAccum += SimConstants.KickSpeed;
             while (bomb.MoveAccum >= Scale)
             {
                 bomb.MoveAccum -= Scale;
@@ -554,7 +554,7 @@ public sealed class Simulation
             CellX = cx,
             CellY = cy,
             OwnerId = ownerId,
-            TicksLeft = 27,
+            TicksLeft = SimConstants.FlameDurationTicks,
             ViaChain = viaChain
         });
     }
@@ -608,7 +608,7 @@ public sealed class Simulation
                 foreach (var owner in hostileOwners)
                 {
                     evt.HostileOwners.Add(owner);
-                    AddScore(owner, 100 + (kickedBonus ? 25 : 0));
+                    AddScore(owner, SimConstants.ScoreKill + (kickedBonus ? SimConstants.ScoreChainBonus : 0));
                 }
             }
             else if (hostileOwners.Count > 1)
@@ -616,13 +616,13 @@ public sealed class Simulation
                 foreach (var owner in hostileOwners)
                 {
                     evt.HostileOwners.Add(owner);
-                    AddScore(owner, 60 + (kickedBonus ? 25 : 0));
+                    AddScore(owner, SimConstants.ScoreSharedKill + (kickedBonus ? SimConstants.ScoreChainBonus : 0));
                 }
             }
             else if (suicide)
             {
                 evt.Suicide = true;
-                AddScore(player.Id, -50);
+                AddScore(player.Id, SimConstants.ScoreSuicide);
             }
             PendingEliminations.Add(evt);
         }
@@ -631,16 +631,16 @@ public sealed class Simulation
     private void EliminateByAbandon(SimPlayer player)
     {
         player.Alive = false;
-        AddScore(player.Id, -150);
+        AddScore(player.Id, SimConstants.ScoreAbandon);
         PendingEliminations.Add(new EliminationEvent { Tick = Tick, VictimId = player.Id, Environment = true });
     }
 
     private void ScoreBlock(int ownerId)
     {
         var owner = FindPlayer(ownerId);
-        if (owner == null || owner.BlocksScored >= 25) { return; }
+        if (owner == null || owner.BlocksScored >= SimConstants.ScoreBlockCap) { return; }
         owner.BlocksScored += 1;
-        AddScore(ownerId, 1);
+        AddScore(ownerId, SimConstants.ScoreBlock);
     }
 
     private void AddScore(int playerId, int delta)
@@ -675,14 +675,14 @@ public sealed class Simulation
     {
         switch (type)
         {
-            case BonusType.BombCapacity: p.BombCapacity = Math.Min(8, p.BombCapacity + 1); break;
-            case BonusType.FlameRange: p.FlameRange = Math.Min(8, p.FlameRange + 1); break;
-            case BonusType.SpeedUp: p.Speed = Math.Min(96, p.Speed * 12 / 10); break;
+            case BonusType.BombCapacity: p.BombCapacity = Math.Min(SimConstants.MaxBombCapacity, p.BombCapacity + 1); break;
+            case BonusType.FlameRange: p.FlameRange = Math.Min(SimConstants.MaxFlameRange, p.FlameRange + 1); break;
+            case BonusType.SpeedUp: p.Speed = Math.Min(SimConstants.MaxSpeed, p.Speed * 12 / 10); break;
             case BonusType.Kick: p.HasKick = true; break;
-            case BonusType.Invincible: p.InvulnTicks = 300; break;
+            case BonusType.Invincible: p.InvulnTicks = SimConstants.InvincibleTicks; break;
             case BonusType.Remote: p.Power = PowerType.Remote; p.PowerCharges = 0; break;
-            case BonusType.AirPump: p.Power = PowerType.AirPump; p.PowerCharges = 3; break;
-            case BonusType.Teleport: p.Power = PowerType.Teleport; p.PowerCharges = 2; break;
+            case BonusType.AirPump: p.Power = PowerType.AirPump; p.PowerCharges = SimConstants.AirPumpCharges; break;
+            case BonusType.Teleport: p.Power = PowerType.Teleport; p.PowerCharges = SimConstants.TeleportCharges; break;
         }
     }
 
@@ -692,8 +692,8 @@ public sealed class Simulation
 
     private void UpdateOvertime()
     {
-        if (Tick < 5400) { return; }
-        if ((Tick - 5400) % 45 != 0) { return; }
+        if (Tick < SimConstants.RoundRegulationTicks) { return; }
+        if ((Tick - SimConstants.RoundRegulationTicks) % SimConstants.OvertimeStepTicks != 0) { return; }
 
         // Wall for the previously announced cell goes up now.
         if (overtimeAnnouncedIndex >= 0 && overtimeAnnouncedIndex < overtimeSpiral.Count)
@@ -748,14 +748,14 @@ public sealed class Simulation
         {
             RoundOver = true;
             RoundWinner = lastAlive;
-            AddScore(lastAlive, 250);
+            AddScore(lastAlive, SimConstants.ScoreRoundWin);
         }
         else if (aliveCount == 0)
         {
             RoundOver = true;
             RoundWinner = -1;
         }
-        else if (Tick >= 7200)
+        else if (Tick >= SimConstants.RoundHardLimitTicks)
         {
             RoundOver = true;
             RoundWinner = -1;
