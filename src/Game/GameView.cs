@@ -83,7 +83,7 @@ public partial class GameView : Node2D
 		}
 		foreach (var f in snap.Flames)
 		{
-			float life = f.TicksLeft / 27f;
+			float life = f.TicksLeft / (float)SimConstants.FlameDurationTicks;
 			DrawColoredPolygon(CellDiamond(f.CellX, f.CellY, 0.05f), new Color(0.95f, 0.45f, 0.1f, 0.55f + 0.35f * life));
 			DrawColoredPolygon(CellDiamond(f.CellX, f.CellY, 0.28f), new Color(1f, 0.92f, 0.55f, 0.75f + 0.25f * life));
 		}
@@ -117,8 +117,8 @@ public partial class GameView : Node2D
 		foreach (var b in snap.Bombs)
 		{
 			var bomb = b;
-			float bx = b.CellX + 0.5f + b.VelX * b.MoveAccum / 1024f;
-			float by = b.CellY + 0.5f + b.VelY * b.MoveAccum / 1024f;
+			float bx = b.CellX + 0.5f + b.VelX * b.MoveAccum / (float)SimConstants.TileUnits;
+			float by = b.CellY + 0.5f + b.VelY * b.MoveAccum / (float)SimConstants.TileUnits;
 			queue.Add((bx + by, () => DrawBomb(bomb, bx, by)));
 		}
 		for (int i = 0; i < snap.Players.Length; i++)
@@ -139,8 +139,8 @@ public partial class GameView : Node2D
 	{
 		var prev = net.PreviousSnapshot;
 		var latest = net.LatestSnapshot;
-		float x = p.X / 1024f;
-		float y = p.Y / 1024f;
+		float x = p.X / (float)SimConstants.TileUnits;
+		float y = p.Y / (float)SimConstants.TileUnits;
 		if (prev == null || latest == null || prev.RoundIndex != latest.RoundIndex) return (x, y);
 		double span = net.LatestSnapshotTime - net.PreviousSnapshotTime;
 		if (span <= 0.001 || span > 0.5) return (x, y);
@@ -148,7 +148,7 @@ public partial class GameView : Node2D
 		foreach (var q in prev.Players)
 		{
 			if (q.Id != p.Id || !q.Alive) continue;
-			float px = q.X / 1024f, py = q.Y / 1024f;
+			float px = q.X / (float)SimConstants.TileUnits, py = q.Y / (float)SimConstants.TileUnits;
 			if (Mathf.Abs(px - x) > 3f || Mathf.Abs(py - y) > 3f) return (x, y);
 			return (Mathf.Lerp(px, x, t), Mathf.Lerp(py, y, t));
 		}
@@ -280,8 +280,8 @@ public partial class GameView : Node2D
 	{
 		foreach (var b in snap.Bombs)
 		{
-			float bx = b.CellX + 0.5f + b.VelX * b.MoveAccum / 1024f;
-			float by = b.CellY + 0.5f + b.VelY * b.MoveAccum / 1024f;
+			float bx = b.CellX + 0.5f + b.VelX * b.MoveAccum / (float)SimConstants.TileUnits;
+			float by = b.CellY + 0.5f + b.VelY * b.MoveAccum / (float)SimConstants.TileUnits;
 			Vector2 center = Iso(bx, by) + new Vector2(0, -12f * zoom);
 			DrawArc(center, 19f * zoom, 0, Mathf.Tau, 24, new Color(1f, 0.35f, 0.10f, 0.55f), 2f * zoom);
 		}

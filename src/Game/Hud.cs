@@ -7,7 +7,7 @@ namespace BlastGrid.Game;
 public partial class Hud : CanvasLayer
 {
     private NetworkManager net;
-    private readonly Label[] playerCards = new Label[4];
+    private readonly Label[] playerCards = new Label[SimConstants.MaxPlayers];
     private Label banner;
     private Label centerMessage;
 
@@ -28,7 +28,7 @@ public partial class Hud : CanvasLayer
         centerMessage.SetAnchorsPreset(Control.LayoutPreset.TopWide, true);
         AddChild(centerMessage);
 
-        for (int i = 0; i < 4; i++)
+        for (int i = 0; i < SimConstants.MaxPlayers; i++)
         {
             var card = MakeLabel(14);
             card.Position = new Vector2(10, 60 + i * 92);
@@ -59,10 +59,10 @@ public partial class Hud : CanvasLayer
 
     private void UpdateBanner(Snapshot snap)
     {
-        int secondsLeft = 90 - snap.Tick / 60;
-        string timeStr = snap.Tick >= 60 * 90 ? "OVERTIME" : $"{secondsLeft / 60}:{secondsLeft % 60:00}";
+        int secondsLeft = 90 - snap.Tick / SimConstants.TickHz;
+        string timeStr = snap.Tick >= SimConstants.RoundRegulationTicks ? "OVERTIME" : $"{secondsLeft / 60}:{secondsLeft % 60:00}";
         var map = Maps.All[snap.MapIndex % Maps.All.Length];
-        banner.Text = $"Manche {snap.RoundIndex + 1}/9   {map.DisplayName}   Temps {timeStr}";
+        banner.Text = $"Manche {snap.RoundIndex + 1}/{SimConstants.MaxRounds}   {map.DisplayName}   Temps {timeStr}";
     }
 
     private void UpdateCenterMessage(Snapshot snap)
@@ -70,7 +70,7 @@ public partial class Hud : CanvasLayer
         switch ((SessionPhase)snap.Phase)
         {
             case SessionPhase.Countdown:
-                centerMessage.Text = $"{snap.PhaseTicksLeft / 60 + 1}";
+                centerMessage.Text = $"{snap.PhaseTicksLeft / SimConstants.TickHz + 1}";
                 break;
             case SessionPhase.RoundEnd:
                 centerMessage.Text = snap.LastRoundWinner >= 0
@@ -96,7 +96,7 @@ public partial class Hud : CanvasLayer
 
     private void UpdatePlayerCards(Snapshot snap)
     {
-        for (int i = 0; i < 4; i++)
+        for (int i = 0; i < SimConstants.MaxPlayers; i++)
         {
             if (i >= snap.Players.Length) { playerCards[i].Text = ""; continue; }
             var p = snap.Players[i];
@@ -114,7 +114,7 @@ public partial class Hud : CanvasLayer
                 $"{nameStr}\n" +
                 $"Score {p.MatchScore}  Manches {p.RoundWins}\n" +
                 $"Bombes {p.ActiveBombs}/{p.BombCapacity}  Portee {p.FlameRange}\n" +
-                $"Vitesse x{p.Speed / 60f:0.0}{kickStr}{powerStr}";
+                $"Vitesse x{p.Speed / (float)SimConstants.BaseSpeed:0.0}{kickStr}{powerStr}";
         }
     }
 }

@@ -90,7 +90,7 @@ namespace BlastGrid.Net
         public Error HostDedicated(int port = DefaultPort)
         {
             var peer = new ENetMultiplayerPeer();
-            Error err = peer.CreateServer(port, maxClients: 4);   // 4 guests
+            Error err = peer.CreateServer(port, maxClients: SimConstants.MaxPlayers);   // 4 guests
             if (err != Error.Ok) return err;
 
             Multiplayer.MultiplayerPeer = peer;
@@ -183,7 +183,7 @@ namespace BlastGrid.Net
             if (!IsServer) return;
             long sender = Multiplayer.GetRemoteSenderId();
             if (peerToSlot.ContainsKey(sender)) return;   // deja inscrit : un seul slot par peer
-            if (gameRunning || Lobby.Count >= 4)
+            if (gameRunning || Lobby.Count >= SimConstants.MaxPlayers)
             {
                 Multiplayer.MultiplayerPeer.DisconnectPeer((int)sender);
                 return;
@@ -288,7 +288,7 @@ namespace BlastGrid.Net
             // snapshot tous les 3 tics, ou a chaque tic hors de la phase de jeu.
             session.Step(currentInputs);
 
-            if (session.Sim.Tick % 3 == 0 || session.Phase != SessionPhase.Playing)
+            if (session.Sim.Tick % SimConstants.SnapshotEveryTicks == 0 || session.Phase != SessionPhase.Playing)
             {
                 var snapshot = Snapshot.Capture(session);
                 byte[] data = snapshot.Serialize();

@@ -12,7 +12,7 @@ public sealed class GameSession
     public int RoundIndex { get; private set; } = 0;
     public int MapIndex => (firstMapIndex + RoundIndex) % Maps.All.Length;
     public SessionPhase Phase { get; private set; } = SessionPhase.Countdown;
-    public int PhaseTicksLeft { get; private set; } = 180;
+    public int PhaseTicksLeft { get; private set; } = SimConstants.CountdownTicks;
     public int LastRoundWinner { get; private set; } = -1;
     public int MatchWinner { get; private set; } = -1;
 
@@ -72,17 +72,17 @@ public sealed class GameSession
         if (LastRoundWinner >= 0)
             RoundWins[LastRoundWinner] = RoundWins.GetValueOrDefault(LastRoundWinner) + 1;
         Phase = SessionPhase.RoundEnd;
-        PhaseTicksLeft = 270;
+        PhaseTicksLeft = SimConstants.RoundEndFreezeTicks;
     }
 
     private void NextRoundOrEnd()
     {
-        if (RoundWins.Any(kv => kv.Value >= 5))
+        if (RoundWins.Any(kv => kv.Value >= SimConstants.RoundsToWin))
         {
-            ConcludeMatch(RoundWins.First(kv => kv.Value >= 5).Key);
+            ConcludeMatch(RoundWins.First(kv => kv.Value >= SimConstants.RoundsToWin).Key);
             return;
         }
-        if (RoundIndex + 1 >= 9)
+        if (RoundIndex + 1 >= SimConstants.MaxRounds)
         {
             int best = -1, bestScore = int.MinValue;
             foreach (var kv in MatchScore)
@@ -93,7 +93,7 @@ public sealed class GameSession
         RoundIndex++;
         Sim.StartRound(Maps.All[MapIndex], matchSeed, RoundIndex, playerIds);
         Phase = SessionPhase.Countdown;
-        PhaseTicksLeft = 180;
+        PhaseTicksLeft = SimConstants.CountdownTicks;
     }
 
     private void ConcludeMatch(int winner)

@@ -181,7 +181,7 @@ namespace BlastGrid.Sim
                 s.Grid = r.ReadBytes(total);
                 s.OvertimeX = r.ReadSByte(); s.OvertimeY = r.ReadSByte();
                 int np = r.ReadByte();
-                if (np > 4) return null;
+                if (np > SimConstants.MaxPlayers) return null;
                 s.Players = new PlayerState[np];
                 for (int i = 0; i < np; i++)
                 {

@@ -48,7 +48,7 @@ public partial class Main : Node
 		switch (args[0])
 		{
 			case "serve":
-				int port = args.Length > 1 && int.TryParse(args[1], out int p) ? p : 24240;
+				int port = args.Length > 1 && int.TryParse(args[1], out int p) ? p : NetworkManager.DefaultPort;
 				Error serr = net.HostDedicated(port);
 				if (serr != Error.Ok)
 				{
@@ -201,7 +201,7 @@ public partial class Main : Node
 	private void OnHostPressed()
 	{
 		menuStatus.Text = "";
-		Error err = net.Host(nameEdit.Text, 24240);
+		Error err = net.Host(nameEdit.Text, NetworkManager.DefaultPort);
 		if (err != Error.Ok) menuStatus.Text = $"Echec hebergement : {err}";
 		else ShowLobby();
 	}
@@ -209,7 +209,7 @@ public partial class Main : Node
 	private void OnJoinPressed()
 	{
 		menuStatus.Text = "";
-		Error err = net.Join(nameEdit.Text, ipEdit.Text.Trim(), 24240);
+		Error err = net.Join(nameEdit.Text, ipEdit.Text.Trim(), NetworkManager.DefaultPort);
 		if (err != Error.Ok) menuStatus.Text = $"Echec connexion : {err}";
 		else ShowLobby();
 	}
