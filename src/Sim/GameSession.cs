@@ -54,12 +54,12 @@ public sealed class GameSession
 
     public void SetConnected(int playerId, bool connected)
     {
-        foreach (var d in Sim.Players)
+        foreach (var player in Sim.Players)
         {
-            if (d.Id == playerId)
+            if (player.Id == playerId)
             {
-                d.Connected = connected;
-                if (connected) d.DisconnectTicks = 0;
+                player.Connected = connected;
+                if (connected) player.DisconnectTicks = 0;
             }
         }
     }

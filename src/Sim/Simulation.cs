@@ -198,14 +198,14 @@ public sealed class Simulation
         }
 
         bool blocked = false;
-        int blockedCenter = int.MinValue;
+        int openLane = int.MinValue;
         for (int perp = perpMin; perp <= perpMax; perp++)
         {
             int cx = dx != 0 ? cell : perp;
             int cy = dx != 0 ? perp : cell;
-            if (OverlapsCell(p, cx, cy) && CellAt(cx, cy) == CellKind.Floor) { blockedCenter = perp; continue; }
+            if (OverlapsCell(p, cx, cy) && CellAt(cx, cy) == CellKind.Floor) { openLane = perp; continue; }
             if (IsSolidForPlayer(p, cx, cy)) { blocked = true; continue; }
-            blockedCenter = perp;
+            openLane = perp;
         }
 
         if (!blocked)
@@ -237,9 +237,9 @@ public sealed class Simulation
             if (limit <= p.Y) { p.Y = limit; }
         }
 
-        if (blockedCenter != int.MinValue && perpMin != perpMax)
+        if (openLane != int.MinValue && perpMin != perpMax)
         {
-            int targetPerp = blockedCenter * Scale + 512;
+            int targetPerp = openLane * Scale + 512;
             if (dx != 0)
             {
                 int correctedY = NudgedValue(p.Y, targetPerp, p.Speed);
@@ -586,7 +586,7 @@ public sealed class Simulation
         {
             if (!player.Alive || player.InvulnTicks > 0) { continue; }
             var hostileOwners = new HashSet<int>();
-            bool suicide = false, kickedBonus = false;
+            bool suicide = false, chainBonus = false;
             bool hit = false;
             foreach (var flame in Flames)
             {
@@ -596,7 +596,7 @@ public sealed class Simulation
                 else
                 {
                     hostileOwners.Add(flame.OwnerId);
-                    if (flame.ViaChain) { kickedBonus = true; }
+                    if (flame.ViaChain) { chainBonus = true; }
                 }
             }
             if (!hit) { continue; }
@@ -608,7 +608,7 @@ public sealed class Simulation
                 foreach (var owner in hostileOwners)
                 {
                     evt.HostileOwners.Add(owner);
-                    AddScore(owner, SimConstants.ScoreKill + (kickedBonus ? SimConstants.ScoreChainBonus : 0));
+                    AddScore(owner, SimConstants.ScoreKill + (chainBonus ? SimConstants.ScoreChainBonus : 0));
                 }
             }
             else if (hostileOwners.Count > 1)
@@ -616,7 +616,7 @@ public sealed class Simulation
                 foreach (var owner in hostileOwners)
                 {
                     evt.HostileOwners.Add(owner);
-                    AddScore(owner, SimConstants.ScoreSharedKill + (kickedBonus ? SimConstants.ScoreChainBonus : 0));
+                    AddScore(owner, SimConstants.ScoreSharedKill + (chainBonus ? SimConstants.ScoreChainBonus : 0));
                 }
             }
             else if (suicide)
