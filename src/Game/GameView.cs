@@ -111,15 +111,13 @@ public partial class GameView : Node2D
 		}
 		foreach (var b in snap.Bonuses)
 		{
-			var bn = b;
-			queue.Add((b.CellX + b.CellY + 0.01f, () => DrawBonus(bn)));
+			queue.Add((b.CellX + b.CellY + 0.01f, () => DrawBonus(b)));
 		}
 		foreach (var b in snap.Bombs)
 		{
-			var bomb = b;
 			float bx = b.CellX + 0.5f + b.VelX * b.MoveAccum / (float)SimConstants.TileUnits;
 			float by = b.CellY + 0.5f + b.VelY * b.MoveAccum / (float)SimConstants.TileUnits;
-			queue.Add((bx + by, () => DrawBomb(bomb, bx, by)));
+			queue.Add((bx + by, () => DrawBomb(b, bx, by)));
 		}
 		for (int i = 0; i < snap.Players.Length; i++)
 		{
@@ -127,8 +125,7 @@ public partial class GameView : Node2D
 			if (!p.Alive) continue;
 			var (px, py) = InterpolatedPlayerPos(p);
 			int slot = p.Id;
-			var ps = p;
-			queue.Add((px + py + 0.02f, () => DrawPlayer(ps, slot, px, py)));
+			queue.Add((px + py + 0.02f, () => DrawPlayer(p, slot, px, py)));
 		}
 
 		queue.Sort((a, b) => a.depth.CompareTo(b.depth));
@@ -265,7 +262,7 @@ public partial class GameView : Node2D
 			case 2: DrawColoredPolygon(new[] { center + new Vector2(0, -r * 0.45f), center + new Vector2(r * 0.42f, r * 0.35f), center + new Vector2(-r * 0.42f, r * 0.35f) }, shape); break;
 			case 3: DrawColoredPolygon(new[] { center + new Vector2(0, -r * 0.5f), center + new Vector2(r * 0.5f, 0), center + new Vector2(0, r * 0.5f), center + new Vector2(-r * 0.5f, 0) }, shape); break;
 		}
-		var face = new Vector2((float)(p.FaceX - p.FaceY), ((p.FaceX + p.FaceY) * 0.5f)).Normalized();
+		var face = new Vector2(p.FaceX - p.FaceY, (p.FaceX + p.FaceY) * 0.5f).Normalized();
 		DrawCircle(center + face * r * 0.75f, r * 0.18f, new Color(0.05f, 0.05f, 0.08f, 1f));
 	}
 

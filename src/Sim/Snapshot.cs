@@ -85,7 +85,7 @@ namespace BlastGrid.Sim
                 snap.Players[i] = new PlayerState
                 {
                     Id = (byte)p.Id, Alive = p.Alive, Connected = p.Connected,
-                    X = p.X, Y = p.Y, FaceX = (sbyte)p.FaceX, FaceY = (sbyte)p.FaceY,
+                    X = p.X, Y = p.Y, FaceX = p.FaceX, FaceY = p.FaceY,
                     BombCapacity = (byte)p.BombCapacity, ActiveBombs = (byte)p.ActiveBombs,
                     FlameRange = (byte)p.FlameRange, Speed = (short)p.Speed, HasKick = p.HasKick,
                     Power = (byte)p.Power, PowerCharges = (byte)p.PowerCharges,
@@ -103,7 +103,7 @@ namespace BlastGrid.Sim
                 {
                     CellX = (byte)b.CellX, CellY = (byte)b.CellY, FuseTicks = (short)b.FuseTicks,
                     OwnerId = (byte)b.OwnerId, Remote = b.RemoteControlled,
-                    VelX = (sbyte)b.VelX, VelY = (sbyte)b.VelY, MoveAccum = (short)b.MoveAccum,
+                    VelX = b.VelX, VelY = b.VelY, MoveAccum = (short)b.MoveAccum,
                 };
             }
 
